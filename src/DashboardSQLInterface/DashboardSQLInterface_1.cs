@@ -25,6 +25,12 @@ namespace NSSMOInterface
         private DestinationInfo m_destinationInfo;
         private int m_iConnectTimeout;
 
+        public CSBCInterfaceRef(DestinationInfo destinationInfo, int iConnectTimeout)
+        {
+            this.m_destinationInfo = destinationInfo;
+            this.m_iConnectTimeout = iConnectTimeout;
+        }
+
         private void ReleaseResources()
         {
         }
