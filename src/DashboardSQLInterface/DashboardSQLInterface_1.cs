@@ -254,7 +254,7 @@ namespace NSSMOInterface
                 }
                 catch (System.Exception )
                 {
-                    return;
+                    throw;
                 }
                 finally
                 {

@@ -64,12 +64,13 @@ namespace DashboardSQLInterface.Tests
         }
 
         [Xunit.Fact]
-        public void DirectCopyFromCopiesEveryRowAndSwallowsAFailure()
+        public void DirectCopyFromCopiesEveryRowAndReportsAFailure()
         {
             using (NSSMOInterface.CSBCInterfaceRef copier = this.Copier())
             {
                 copier.DirectCopyFrom(this.Source("SELECT id, price, name FROM [Src].Items"));
-                copier.DirectCopyFrom(this.Source("SELECT * FROM Missing"));
+                System.Data.SqlClient.SqlException exception = Xunit.Assert.Throws<System.Data.SqlClient.SqlException>(() => copier.DirectCopyFrom(this.Source("SELECT * FROM Missing")));
+                Xunit.Assert.Contains("no such table: Missing", exception.Message);
             }
 
             Xunit.Assert.Equal(Rows, this.CopiedRows());
