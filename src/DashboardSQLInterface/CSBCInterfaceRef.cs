@@ -48,10 +48,9 @@ namespace NSSMOInterface
             System.Data.SqlClient.SqlConnection sqlConnectionDest;
             System.Data.SqlClient.SqlCommand command;
             System.Data.SqlClient.SqlDataReader reader;
-            DestinationInfo destinationInfo = this.m_destinationInfo;
-            if (!destinationInfo.m_bWinAuth)
+            if (!this.m_destinationInfo.m_bWinAuth)
             {
-                sqlConnectionStringBuilder.UserID = destinationInfo.m_strLoginName;
+                sqlConnectionStringBuilder.UserID = this.m_destinationInfo.m_strLoginName;
                 sqlConnectionStringBuilder.Password = this.m_destinationInfo.m_strLoginPwd;
             }
 
@@ -142,10 +141,9 @@ namespace NSSMOInterface
             System.Data.SqlClient.SqlConnection sqlConnection1;
             System.Data.SqlClient.SqlBulkCopy sqlBulk;
             System.Data.SqlClient.SqlDataReader reader;
-            DestinationInfo destinationInfo = this.m_destinationInfo;
-            if (!destinationInfo.m_bWinAuth)
+            if (!this.m_destinationInfo.m_bWinAuth)
             {
-                sqlConnectionStringBuilder.UserID = destinationInfo.m_strLoginName;
+                sqlConnectionStringBuilder.UserID = this.m_destinationInfo.m_strLoginName;
                 sqlConnectionStringBuilder.Password = this.m_destinationInfo.m_strLoginPwd;
             }
 
@@ -218,17 +216,14 @@ namespace NSSMOInterface
             System.Data.SqlClient.SqlConnectionStringBuilder sqlConnectionStringBuilder;
             System.Data.SqlClient.SqlConnection sqlConnection1;
             System.Data.SqlClient.SqlCommand command;
-            DestinationInfo destinationInfo;
-            DestinationInfo destination = this.m_destinationInfo;
-            string queryStr = (((("INSERT INTO [" + destination.m_strDBName.Replace("]", "]]")) + "].") + destination.m_strTableName) + "\r\n") + sourceInfo.m_strQuery;
+            string queryStr = (((("INSERT INTO [" + this.m_destinationInfo.m_strDBName.Replace("]", "]]")) + "].") + this.m_destinationInfo.m_strTableName) + "\r\n") + sourceInfo.m_strQuery;
             sqlConnectionStringBuilder = new System.Data.SqlClient.SqlConnectionStringBuilder();
             sqlConnectionStringBuilder.ConnectTimeout = this.m_iConnectTimeout;
             sqlConnectionStringBuilder.DataSource = this.m_destinationInfo.m_strServerName;
             sqlConnectionStringBuilder.IntegratedSecurity = this.m_destinationInfo.m_bWinAuth;
-            destinationInfo = this.m_destinationInfo;
-            if (!destinationInfo.m_bWinAuth)
+            if (!this.m_destinationInfo.m_bWinAuth)
             {
-                sqlConnectionStringBuilder.UserID = destinationInfo.m_strLoginName;
+                sqlConnectionStringBuilder.UserID = this.m_destinationInfo.m_strLoginName;
                 sqlConnectionStringBuilder.Password = this.m_destinationInfo.m_strLoginPwd;
             }
 
@@ -250,11 +245,7 @@ namespace NSSMOInterface
                     command = sqlConnection1.CreateCommand();
                     command.CommandText = queryStr;
                     command.CommandTimeout = 0;
-                    int rowCount = command.ExecuteNonQuery();
-                }
-                catch (System.Exception )
-                {
-                    throw;
+                    command.ExecuteNonQuery();
                 }
                 finally
                 {

@@ -91,28 +91,8 @@ namespace b
             }
 
             formatArgs[1] = messageText;
-            string innerArg;
-            if (innerText != null)
-            {
-                innerArg = innerText;
-            }
-            else
-            {
-                innerArg = string.Empty;
-            }
-
-            formatArgs[2] = innerArg;
-            string nestedArg;
-            if (nestedText != null)
-            {
-                nestedArg = nestedText;
-            }
-            else
-            {
-                nestedArg = string.Empty;
-            }
-
-            formatArgs[3] = nestedArg;
+            formatArgs[2] = innerText;
+            formatArgs[3] = nestedText;
             return string.Format(formatString, formatArgs);
         }
 
