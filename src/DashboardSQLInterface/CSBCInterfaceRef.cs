@@ -155,7 +155,7 @@ namespace NSSMOInterface
             }
             catch (System.Exception bulkCopyException)
             {
-                this.WriteLog(@"C:\lass_query_logVALLAVIA", "BulkCopyFrom.txt", (((((@"failed in creating the SqlBulkCopy object Exception : " + "\r\n") + bulkCopyException.ToString()) + "\r\n") + " for query : " + "\r\n") + sourceInfo.m_strQuery) + "\r\n\r\n");
+                this.WriteLog(@"C:\lass_query_logVALLAVIA", "BulkCopyFrom.txt", @"failed in creating the SqlBulkCopy object Exception : " + "\r\n" + bulkCopyException.ToString() + "\r\n" + " for query : " + "\r\n" + sourceInfo.m_strQuery + "\r\n\r\n");
             }
 
             if (sqlBulk != null)
@@ -179,7 +179,7 @@ namespace NSSMOInterface
                 }
                 catch (System.Exception connectionException)
                 {
-                    this.WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt", (((((@"failed in creating the SqlConnection object for source database Exception : " + "\r\n") + connectionException.ToString()) + "\r\n") + " for query : " + "\r\n") + sourceInfo.m_strQuery) + "\r\n\r\n");
+                    this.WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt", @"failed in creating the SqlConnection object for source database Exception : " + "\r\n" + connectionException.ToString() + "\r\n" + " for query : " + "\r\n" + sourceInfo.m_strQuery + "\r\n\r\n");
                 }
 
                 if (sqlConnection1 != null)
@@ -198,7 +198,7 @@ namespace NSSMOInterface
                     }
                     catch (System.Exception writeException)
                     {
-                        this.WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt", (((((@"failed in WriteToServer Exception : " + "\r\n") + writeException.ToString()) + "\r\n") + " for query : " + "\r\n") + sourceInfo.m_strQuery) + "\r\n\r\n");
+                        this.WriteLog(@"C:\lass_query_log", "BulkCopyFrom.txt", @"failed in WriteToServer Exception : " + "\r\n" + writeException.ToString() + "\r\n" + " for query : " + "\r\n" + sourceInfo.m_strQuery + "\r\n\r\n");
                         return;
                     }
                     finally
@@ -216,7 +216,7 @@ namespace NSSMOInterface
             System.Data.SqlClient.SqlConnectionStringBuilder sqlConnectionStringBuilder;
             System.Data.SqlClient.SqlConnection sqlConnection1;
             System.Data.SqlClient.SqlCommand command;
-            string queryStr = (((("INSERT INTO [" + this.m_destinationInfo.m_strDBName.Replace("]", "]]")) + "].") + this.m_destinationInfo.m_strTableName) + "\r\n") + sourceInfo.m_strQuery;
+            string queryStr = "INSERT INTO [" + this.m_destinationInfo.m_strDBName.Replace("]", "]]") + "]." + this.m_destinationInfo.m_strTableName + "\r\n" + sourceInfo.m_strQuery;
             sqlConnectionStringBuilder = new System.Data.SqlClient.SqlConnectionStringBuilder();
             sqlConnectionStringBuilder.ConnectTimeout = this.m_iConnectTimeout;
             sqlConnectionStringBuilder.DataSource = this.m_destinationInfo.m_strServerName;
@@ -274,7 +274,7 @@ namespace NSSMOInterface
             }
         }
 
-        protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {

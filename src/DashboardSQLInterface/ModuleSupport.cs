@@ -79,7 +79,7 @@ namespace b
             }
 
             formatArgs = new object[4];
-            formatArgs[0] = base.GetType();
+            formatArgs[0] = this.GetType();
             string messageText;
             if (this.Message != null)
             {
@@ -116,7 +116,6 @@ namespace b
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
                 this.Push(handler);
@@ -143,7 +142,6 @@ namespace b
             EventHandler unloadHandler = new EventHandler(this.SingletonDomainUnload);
             AppDomain.CurrentDomain.DomainUnload += unloadHandler;
             AppDomain.CurrentDomain.ProcessExit += unloadHandler;
-            return;
         }
 
         [PrePrepareMethod]
@@ -156,7 +154,6 @@ namespace b
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 enumerator = this.GetEnumerator();
                 try
@@ -165,7 +162,6 @@ namespace b
                     {
                         ((EventHandler)enumerator.Current).Invoke(source, arguments);
                     }
-                    return;
                 }
                 finally
                 {
